@@ -36,11 +36,11 @@ public static class SignFile
             Directory.CreateDirectory(logs);
             File.WriteAllText(Path.Combine(logs,DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff")+"-"+Guid.NewGuid().ToString("N")+".log"),log.ToString());
             Console.Write(log.ToString());
-            if(code!=0){Directory.CreateDirectory(Path.GetDirectoryName(state));File.WriteAllText(state,"Signing attempt failed or reached the 30-second timeout. Exit="+code+" UTC="+DateTime.UtcNow.ToString("o")+" Target="+target);return code;}
+            if(code!=0){Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(state)));File.WriteAllText(state,"Signing attempt failed or reached the 30-second timeout. Exit="+code+" UTC="+DateTime.UtcNow.ToString("o")+" Target="+target);return code;}
             return 0;
         }catch(Exception ex){
             // Any setup error also writes the marker, except when state itself is missing.
-            Console.Error.WriteLine(ex.Message);if(!string.IsNullOrEmpty(state))File.WriteAllText(state,"Signing pending: "+ex.Message);return 21;
+            Console.Error.WriteLine(ex.Message);if(!string.IsNullOrEmpty(state)){Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(state)));File.WriteAllText(state,"Signing pending: "+ex.Message);}return 21;
         }
     }
     private static int Run(string tool,string arguments,StringBuilder log)
