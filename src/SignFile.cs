@@ -52,7 +52,7 @@ public static class SignFile
             p.Start();p.BeginOutputReadLine();p.BeginErrorReadLine();
             // A hung SignTool is killed and reported as 22; Main then writes the state marker, so
             // later runs stop with 20 until it is removed.
-            if(!p.WaitForExit(30000)){try{p.Kill();p.WaitForExit(3000);}catch(InvalidOperationException){}log.AppendLine("TIMEOUT: SignTool exceeded 30 seconds; automatic signing is disabled for this suite run.");return 22;}
+            if(!p.WaitForExit(30000)){try{p.Kill();p.WaitForExit(3000);}catch(InvalidOperationException){}lock(log)log.AppendLine("TIMEOUT: SignTool exceeded 30 seconds; automatic signing is disabled for this suite run.");return 22;}
             // The timed wait can return before redirected output is fully read; this untimed wait
             // lets the async readers finish so the log holds all SignTool output.
             p.WaitForExit();
